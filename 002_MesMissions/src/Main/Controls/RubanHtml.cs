@@ -1,0 +1,6 @@
+namespace MesMissions.Controls;
+
+public enum RubanHtml {
+    Simple,
+    Complet,
+}

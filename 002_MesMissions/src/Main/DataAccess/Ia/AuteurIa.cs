@@ -1,0 +1,7 @@
+namespace MesMissions.Core.Ia;
+
+public enum AuteurIa {
+    Utilisateur,
+    Assistant,
+    Outil,
+}

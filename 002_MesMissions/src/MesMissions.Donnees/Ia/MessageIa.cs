@@ -1,0 +1,3 @@
+namespace MesMissions.Core.Ia;
+
+public sealed record MessageIa(AuteurIa Auteur, string Texte);
