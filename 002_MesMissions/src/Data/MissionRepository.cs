@@ -364,12 +364,12 @@ public class MissionRepository
     {
         var defaut = ReglagesPointage.Defaut;
         return new ReglagesPointage(
-            dureeJournee: Heure(lecteur, 28, defaut.DureeJournee),
-            heureDebut: Heure(lecteur, 29, defaut.HeureDebut),
-            heureFin: Heure(lecteur, 30, defaut.HeureFin),
-            pauseRepasMinutes: lecteur.IsDBNull(31) ? defaut.PauseRepasMinutes : lecteur.GetInt32(31),
-            minutesMini: lecteur.IsDBNull(32) ? 0 : lecteur.GetInt32(32),
-            minutesMaxi: lecteur.IsDBNull(33) ? 0 : lecteur.GetInt32(33));
+            DureeJournee: Heure(lecteur, 28, defaut.DureeJournee),
+            HeureDebut: Heure(lecteur, 29, defaut.HeureDebut),
+            HeureFin: Heure(lecteur, 30, defaut.HeureFin),
+            PauseRepasMinutes: lecteur.IsDBNull(31) ? defaut.PauseRepasMinutes : lecteur.GetInt32(31),
+            MinutesMini: lecteur.IsDBNull(32) ? 0 : lecteur.GetInt32(32),
+            MinutesMaxi: lecteur.IsDBNull(33) ? 0 : lecteur.GetInt32(33));
     }
 
     private static TimeSpan Heure(SqliteDataReader lecteur, int colonne, TimeSpan defaut)

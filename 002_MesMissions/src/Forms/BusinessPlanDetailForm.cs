@@ -92,7 +92,7 @@ public class BusinessPlanDetailForm : Form
     { Libelle = "Chiffre d'affaires", AligneADroite = true, LectureSeule = true };
     private readonly ChampTexte _commentaire = new() { Libelle = "Commentaire", MultiLignes = true };
     private readonly DataGridView _grille = new();
-    private readonly ListeChargesConfig _palette = new(ecritureFortuite: true);
+    private readonly ListeChargesConfig _palette = new(avecAjout: true);
 
     // Plan à gauche, palette à droite, séparés par un filet : la palette est
     // ainsi devant l'agent en permanence — c'est depuis elle qu'il compose

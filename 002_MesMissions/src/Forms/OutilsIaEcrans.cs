@@ -1,4 +1,5 @@
 using MesMissions.Core.Ia;
+using MesMissions.Data;
 using MesMissions.Ui;
 using System.Windows.Forms;
 
@@ -29,7 +30,7 @@ public static class OutilsIaEcrans
             new[] { new ParametreOutil("pIDContact", "Identifiant unique du contact") },
             arguments => Ouvrir(interfaceHote, Identifiant(arguments, "pIDContact"), id =>
             {
-                using var dialogue = new ContactDetailForm(id);
+                using var dialogue = new ContactDetailForm(id, new ContactRepository().TrouveParId(id)?.IdLiaison ?? 0);
                 dialogue.ShowDialog(FenetresMdi.Conteneur);
                 return true;
             })));

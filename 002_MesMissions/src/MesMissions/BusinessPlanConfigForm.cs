@@ -19,7 +19,7 @@ public class BusinessPlanConfigForm : Form
     private readonly BusinessPlanRepository _depot = new();
     private readonly ConfigChargeRepository _catalogue = new();
     private readonly DataGridView _grille = new();
-    private readonly ListeChargesConfig _charges = new(afficherReference: false);
+    private readonly ListeChargesConfig _charges = new(avecAjout: false);
     private readonly Label _resume = new();
 
     /// <summary>Compose l'écran.</summary>
@@ -114,7 +114,7 @@ public class BusinessPlanConfigForm : Form
         {
             ConfigCharge? charge = _catalogue.TrouveParId(idCharge);
             if (charge == null) return false;
-            using var fiche = new BusinessChargeDetailForm(copie: charge);
+            using var fiche = new BusinessChargeDetailForm(0, duplique: charge);
             return fiche.ShowDialog(this) == DialogResult.OK;
         };
         _charges.CatalogueModifie += (_, _) => Recharger();

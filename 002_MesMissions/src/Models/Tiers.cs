@@ -24,7 +24,7 @@ public class Tiers
 
     /// <summary>L'adresse sur une ligne, ses lignes séparées par des virgules.</summary>
     public string AdresseUneLigne => string.Join(", ", Adresse.Split(
-        ['\r', '\n'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries));
+        ['\r', '\n'], StringSplitOptions.RemoveEmptyEntries).Select(l => l.Trim()).Where(l => l.Length > 0));
 
     /// <summary>
     /// Le libellé est obligatoire.

@@ -405,7 +405,7 @@ public class EvenementDetailForm : Form
     private void ChargerLesContactsSecondaires(string autres)
     {
         var ids = new List<long> { ContactDe(_contacts[0]) };
-        var morceaux = autres.Split(SeparateurContacts, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        var morceaux = autres.Split(SeparateurContacts, StringSplitOptions.RemoveEmptyEntries).Select(m => m.Trim()).Where(m => m.Length > 0);
         foreach (var morceau in morceaux)
         {
             if (_contacts.Count >= ContactsMaxi)

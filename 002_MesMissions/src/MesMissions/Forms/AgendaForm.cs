@@ -710,7 +710,7 @@ public partial class AgendaForm : Form
 			}
 		}
 
-		foreach (Pointage p in _depot.Lister(missionTriee: 0, filtrePointageValide: FiltreValidation.Tous, seulementHorsRecap: false, du: debut, au: fin))
+		foreach (Pointage p in _depot.Lister(idMission: 0, validation: FiltreValidation.Tous, horsRecapSeulement: false, debut: debut, fin: fin))
 		{
 			if (p.Date is not DateTime jour)
 			{
@@ -913,7 +913,7 @@ public partial class AgendaForm : Form
 		{
 			lignes.Add("[Week-end]");
 		}
-		foreach (Pointage p in _depot.Lister(missionTriee: 0, filtrePointageValide: FiltreValidation.Tous, seulementHorsRecap: false, du: date, au: date))
+		foreach (Pointage p in _depot.Lister(idMission: 0, validation: FiltreValidation.Tous, horsRecapSeulement: false, debut: date, fin: date))
 		{
 			lignes.Add(Libelles.Assembler(" — ", p.Libelle, missions.GetValueOrDefault(p.IdMission, "(hors mission)"), Heures(p), p.Valide ? "Validé" : "Non validé", MentionFacturation(p)));
 		}

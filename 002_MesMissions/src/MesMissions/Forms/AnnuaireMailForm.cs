@@ -218,7 +218,7 @@ public class AnnuaireMailForm : Form
         using SelectionTiersForm choix = new("Tiers du nouveau contact");
         if (choix.ShowDialog(this) != DialogResult.OK) return;
 
-        using ContactDetailForm formContact = new(idTiers: choix.IdTiersSelectionne);
+        using ContactDetailForm formContact = new(0, idTiers: choix.IdTiersSelectionne);
         if (formContact.ShowDialog(this) != DialogResult.OK) return;
 
         Recharger();

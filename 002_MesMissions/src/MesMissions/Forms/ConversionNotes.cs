@@ -52,7 +52,7 @@ public static class ConversionNotes
             return null;
         }
         return long.TryParse(donnees.GetData(FormatNote) as string, out var id)
-            && Depot.TrouveParId(id) is { Etat: EtatNoteMobile.Deposee } trouvee ? trouvee : null;
+            && Depot.TrouveParId(id) is { Etat: EtatNoteMobile.EnAttente } trouvee ? trouvee : null;
     }
 
     /// <summary>Le curseur de dépôt n'est annoncé que pour les données au format des notes.</summary>
@@ -180,7 +180,7 @@ public static class ConversionNotes
     /// <summary>
     /// Conclut la note en carte todo : la première ligne devient le titre, le
     /// reste le contenu, converti en HTML. Retourne l'id de la carte, ou 0 si
-    /// l'on y renonce : la note reste <see cref="EtatNoteMobile.Deposee"/>, à
+    /// l'on y renonce : la note reste <see cref="EtatNoteMobile.EnAttente"/>, à
     /// convertir plus tard.
     /// </summary>
     public static long VersCarte(IWin32Window proprietaire, NoteMobile note, string etape)

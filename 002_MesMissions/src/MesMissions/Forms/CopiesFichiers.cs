@@ -7,7 +7,6 @@ using System.Windows.Forms;
 using Microsoft.Data.Sqlite;
 using GedFichier = GedFiles.GedFichier;
 using GedFichierIntrouvableException = GedFiles.GedFichierIntrouvableException;
-using GedStore = MesMissions.Data.Ged.Store;
 using GedException = GedFiles.GedException;
 using MesMissions.Data;
 
@@ -89,7 +88,7 @@ public static class CopiesFichiers
     /// </summary>
     public static GedFichier Enregistrer(Copie copie)
     {
-        var fichier = GedStore.Remplacer(copie.Id, copie.Chemin);
+        var fichier = Ged.Store.Remplacer(copie.Id, copie.Chemin);
         EcrireMarque(copie with
         {
             EcritureUtc = File.GetLastWriteTimeUtc(copie.Chemin),
@@ -251,7 +250,7 @@ public static class CopiesFichiers
     {
         try
         {
-            return GedStore.Trouver(copie.Id)?.Titre ?? Path.GetFileName(copie.Chemin);
+            return Ged.Store.Trouver(copie.Id)?.Titre ?? Path.GetFileName(copie.Chemin);
         }
         catch (Exception ex) when (ex is GedException or SqliteException)
         {
@@ -281,7 +280,7 @@ public static class CopiesFichiers
     {
         Directory.CreateDirectory(dossier);
         var chemin = Path.Combine(dossier, NomSur(fichier));
-        GedStore.ExtraireVers(fichier.Id, chemin);
+        Ged.Store.ExtraireVers(fichier.Id, chemin);
         EcrireMarque(new Copie(fichier.Id, chemin, File.GetLastWriteTimeUtc(chemin), fichier.Empreinte));
         // Une copie neuve ne garde pas le report de l'ancienne.
         Reportees.Remove(fichier.Id);

@@ -203,7 +203,7 @@ public class EvenementListForm : Form
             idASelectionner = EvenementSelectionne()?.IdEventx ?? 0;
         }
         string portee = _filtrePortee.Code;
-        PorteeEvenement porteeFiltre = Enum.TryParse(portee, out PorteeEvenement porte) ? porte : PorteeEvenement.Toutes;
+        PorteeEvenement porteeFiltre = Enum.TryParse(portee, out PorteeEvenement porte) ? porte : PorteeEvenement.Tous;
         List<EvenementAffiche> evenements = _depot.Lister(Combos.CodeSelectionne(_filtreAction), porteeFiltre, _idMission,
                 _filtreTexte.Texte)
             .Select(evenement => new EvenementAffiche(evenement)).ToList();

@@ -139,7 +139,7 @@ SELECT last_insert_rowid();";
         var valeur = new ParametreRepository().Lire(TypeParam, CodeEtapesTableauBord, out long id);
         return (id == 0
                 ? ListesTodo.EtapesTableauBordParDefaut
-                : valeur.Split(Separateur, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+                : valeur.Split(Separateur, StringSplitOptions.RemoveEmptyEntries).Select(e => e.Trim()).Where(e => e.Length > 0))
             .ToHashSet(StringComparer.Ordinal);
     }
 

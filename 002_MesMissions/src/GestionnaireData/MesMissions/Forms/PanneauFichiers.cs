@@ -8,7 +8,7 @@ using System.Windows.Forms;
 using GedFiles;
 using MesMissions.Ui;
 using MesMissions.Ui.Controls;
-using MesMissions.Ui.Theme;
+using static MesMissions.Ui.Theme;
 
 namespace MesMissions.Forms;
 

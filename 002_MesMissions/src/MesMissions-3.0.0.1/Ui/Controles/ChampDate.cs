@@ -1,7 +1,7 @@
 using System.ComponentModel;
 using System.Drawing.Drawing2D;
 using MesMissions.Core;
-using MesMissions.Ui.Theme;
+using static MesMissions.Ui.Theme;
 
 namespace MesMissions.Ui.Controls;
 

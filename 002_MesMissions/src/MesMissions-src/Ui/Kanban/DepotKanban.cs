@@ -1,4 +1,3 @@
-using MesMissions.Ui.Kanban.Carte;
 using System.Windows.Forms;
 
 namespace MesMissions.Ui.Controls;

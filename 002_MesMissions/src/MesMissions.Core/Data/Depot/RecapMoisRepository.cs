@@ -137,7 +137,7 @@ public class RecapMoisRepository
     public RapportRecap Rapport(long idRecap, FormatExportRecap format = FormatExportRecap.Detaille)
     {
         var recap = TrouveParId(idRecap);
-        return recap is null ? RapportRecap.Vide : new RapportRecap([Bloc(recap, format)]);
+        return recap is null ? RapportRecap.Vide : new RapportRecap([Bloc(recap, format)], null);
     }
 
     public RapportRecap RapportMission(long idMission, FormatExportRecap format = FormatExportRecap.Detaille)

@@ -1,5 +1,5 @@
 using System.ComponentModel;
-using MesMissions.Ui.Theme;
+using static MesMissions.Ui.Theme;
 
 namespace MesMissions.Ui.Controls;
 

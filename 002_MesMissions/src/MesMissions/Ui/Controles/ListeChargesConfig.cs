@@ -2,7 +2,7 @@ using System.ComponentModel;
 using MesMissions.Core;
 using MesMissions.Data;
 using MesMissions.Models;
-using MesMissions.Ui.Theme;
+using static MesMissions.Ui.Theme;
 
 namespace MesMissions.Ui.Controls;
 

@@ -141,7 +141,7 @@ public class PromptIaListeForm : Form
         MemoireColonnes.Suivre(_grille, CleTable);
 
         _tri = new GestionnaireTri<LignePrompt>(_grille, ClesTri, CleTable,
-            new NiveauTri(nameof(LignePrompt.Libelle), Croissant: true));
+            new NiveauTri(nameof(LignePrompt.Libelle), Ascendant: true));
         _tri.TriModifie += () => Charger();
     }
 
@@ -249,7 +249,7 @@ public sealed class LignePrompt
         IdParam = parametre.IdParam;
         Libelle = parametre.Code;
         Prompt = parametre.Valeur;
-        Apercu = string.Join(" ", Prompt.Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries));
+        Apercu = string.Join(" ", Prompt.Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries).Select(l => l.Trim()).Where(l => l.Length > 0));
     }
 
     public long IdParam { get; }

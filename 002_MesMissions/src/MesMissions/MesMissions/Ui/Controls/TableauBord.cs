@@ -7,7 +7,7 @@ using System.Windows.Forms;
 using MesMissions.Core;
 using MesMissions.Data;
 using MesMissions.Models;
-using MesMissions.Ui.Theme;
+using static MesMissions.Ui.Theme;
 
 namespace MesMissions.Ui.Controls
 {
@@ -197,7 +197,7 @@ namespace MesMissions.Ui.Controls
             _agenda.Lignes = lignes;
             _agenda.Alerte = agenda.Lignes.Any(ligne => ligne.Alerte);
             _pointagesDuJour = agenda.Pointages;
-            _agenda.ActionPicto = _pointagesDuJour.Count > 0 ? Icone.Modifier : Icone.Aucune;
+            _agenda.ActionPicto = _pointagesDuJour.Count > 0 ? Icone.Crayon : Icone.Aucune;
             var detail = agenda.Lignes.Where(ligne => ligne.Detail.Length > 0).Select(ligne => ligne.Detail).ToList();
             if (_pointagesDuJour.Count > 0)
                 detail.Add("Le crayon ouvre le détail du pointage.");
