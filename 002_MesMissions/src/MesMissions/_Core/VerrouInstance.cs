@@ -10,9 +10,11 @@ namespace MesMissions.Core;
 /// </remarks>
 public sealed class VerrouInstance : IDisposable
 {
-    private readonly Mutex? _mutex;
+    // Un fichier verrouillé plutôt qu'un Mutex nommé : sous Mono, un Mutex nommé ne vaut que pour son
+    // processus, alors que le verrou d'une plage de fichier (fcntl) est vu de tous.
+    private readonly FileStream? _mutex;
 
-    private VerrouInstance(bool estSeule, Mutex? mutex)
+    private VerrouInstance(bool estSeule, FileStream? mutex)
     {
         EstSeule = estSeule;
         _mutex = mutex;
@@ -25,9 +27,14 @@ public sealed class VerrouInstance : IDisposable
     /// <param name="cheminExecutable">Le chemin du programme en cours d'exécution.</param>
     public static VerrouInstance Prendre(string cheminExecutable)
     {
-        var mutex = new Mutex(true, NomPour(cheminExecutable), out var estPremier);
-        if (estPremier)
+        var mutex = new FileStream(Path.Combine(Path.GetTempPath(), NomPour(cheminExecutable) + ".verrou"),
+            FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
+        try
+        {
+            mutex.Lock(0, 1);
             return new VerrouInstance(true, mutex);
+        }
+        catch (IOException) { }
 
         mutex.Dispose();
         return new VerrouInstance(false, null);
@@ -48,8 +55,7 @@ public sealed class VerrouInstance : IDisposable
         if (_mutex is null)
             return;
 
-        try { _mutex.ReleaseMutex(); }      // ApplicationException : on le relâche sans l'avoir pris.
-        catch (ApplicationException) { }
+        _mutex.Unlock(0, 1);
         _mutex.Dispose();
     }
 }

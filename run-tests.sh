@@ -1,0 +1,15 @@
+#!/bin/sh
+# Construit le programme et ses tests, puis les passe sous Mono (sous Xvfb sans écran) ;
+# la dernière ligne est « N passed, N failed, N skipped ».
+set -e
+cd "$(dirname "$0")"
+dotnet build Tests/Tests.csproj -c Release -nologo -v q
+RUNNER=$(ls -d "${NUGET_PACKAGES:-$HOME/.nuget/packages}"/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
+ECRAN=""
+[ -n "$DISPLAY" ] || ECRAN="xvfb-run -a -s -screen\ 0\ 1280x800x24"
+set +e
+$ECRAN mono "$RUNNER" Tests/bin/Release/net48/Tests.dll -noshadow -xml results.xml
+rc=$?
+set -e
+sed -n 's/.*<assembly [^>]*passed="\([0-9]*\)" failed="\([0-9]*\)" skipped="\([0-9]*\)".*/\1 passed, \2 failed, \3 skipped/p' results.xml
+exit $rc
