@@ -262,6 +262,8 @@ public static class Libelles
     {
         if (periode.Equals("JOUR", StringComparison.OrdinalIgnoreCase))
             return $"{nombre} jour" + (nombre > 1 ? "s" : "");
+        if (periode.Equals("ANNEE", StringComparison.OrdinalIgnoreCase))
+            return $"{nombre} an" + (nombre > 1 ? "s" : "");
         return $"{nombre} mois";
     }
 
