@@ -16,13 +16,24 @@ public sealed partial class FenetrePrincipale
         // Le dernier contrôle de la liste est ancré le premier : la barre de menus reste au bord, le tableau dessous.
         Controls.SetChildIndex(_tableauBord, Controls.GetChildIndex(_barre));
         _tableauBord.LicenceDemandee += (_, _) => SaisirLicence(this, _tableauBord);
-        // Un écran activé ou fermé a pu changer ce que montrent les tuiles.
-        MdiChildActivate += (_, _) => _tableauBord.Recharger();
+        // Un écran activé ou fermé a pu changer ce que montrent les tuiles (Mono ne signale pas la fermeture
+        // du dernier écran par MdiChildActivate : sa fermeture est suivie à part).
+        MdiChildActivate += (_, _) =>
+        {
+            if (ActiveMdiChild is { } ecran)
+            {
+                ecran.FormClosed -= SurEcranFerme;
+                ecran.FormClosed += SurEcranFerme;
+            }
+            _tableauBord.Recharger();
+        };
         _tableauBord.Recharger();
 
         SystemEvents.SessionSwitch += SurSessionBasculee;
         FormClosed += (_, _) => SystemEvents.SessionSwitch -= SurSessionBasculee;
     }
+
+    private void SurEcranFerme(object? expediteur, FormClosedEventArgs evenement) => _tableauBord.Recharger();
 
     /// <summary>Saisie d'une clé de licence : <see cref="SecuriteLicence.Enregistrer"/> la vérifie, dit pourquoi
     /// elle est refusée ou l'enregistre ; le tableau de bord reprend alors la nouvelle date.</summary>
