@@ -8,7 +8,7 @@ public partial class ProspectionListForm
     /// Vrai quand la liste est restreinte au-delà de son état de départ : une action, un texte, une date de
     /// fin, ou un début autre que celui par défaut (<see cref="DebutParDefaut"/>).
     /// </summary>
-    private bool FiltreActif()
+    internal bool FiltreActif()
         => Combos.CodeSelectionne(_filtreAction).Length > 0
            || _filtreTexte.Texte.Trim().Length > 0
            || _dateFin.Date is not null
