@@ -33,7 +33,7 @@ public sealed partial class FenetrePrincipale : Form
         _barre.MdiWindowListItem = _menuFenetres;
         MainMenuStrip = _barre;
         Controls.Add(_barre);
-        FenetresMdi.Conteneur = this;
+        FenetresMdi.Enregistrer(this);
 
         BrancherAccueil();
         BrancherMissions();
