@@ -59,7 +59,7 @@ public class Histogramme : Control, IControleTheme
     private RectangleF Barre(int index, Rectangle zone, int maximum)
     {
         float largeur = zone.Width / (float)_points.Count;
-        float epaisseur = Math.Max(4f, largeur * 0.6f);
+        float epaisseur = Math.Max(4f, Math.Min(90f, largeur * 0.6f));
         float hauteur = maximum == 0 ? 0 : zone.Height * _points[index].Valeur / (float)maximum;
         return new RectangleF(zone.X + index * largeur + (largeur - epaisseur) / 2f, zone.Bottom - hauteur, epaisseur, hauteur);
     }
