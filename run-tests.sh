@@ -5,10 +5,12 @@ set -e
 cd "$(dirname "$0")"
 dotnet build Tests/Tests.csproj -c Release -nologo -v q
 RUNNER=$(ls -d "${NUGET_PACKAGES:-$HOME/.nuget/packages}"/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
-ECRAN=""
-[ -n "$DISPLAY" ] || ECRAN="xvfb-run -a -s -screen\ 0\ 1280x800x24"
 set +e
-$ECRAN mono "$RUNNER" Tests/bin/Release/net48/Tests.dll -noshadow -xml results.xml
+if [ -n "$DISPLAY" ]; then
+  mono "$RUNNER" Tests/bin/Release/net48/Tests.dll -noshadow -xml results.xml
+else
+  xvfb-run -a -s "-screen 0 1280x800x24" mono "$RUNNER" Tests/bin/Release/net48/Tests.dll -noshadow -xml results.xml
+fi
 rc=$?
 set -e
 sed -n 's/.*<assembly [^>]*passed="\([0-9]*\)" failed="\([0-9]*\)" skipped="\([0-9]*\)".*/\1 passed, \2 failed, \3 skipped/p' results.xml
