@@ -26,6 +26,8 @@ public sealed partial class FenetrePrincipale : Form
     {
         Text = "Mes Missions";
         IsMdiContainer = true;
+        // Sans gestionnaire de fenêtres (Xvfb), l'agrandissement est sans effet : l'écran entier d'abord.
+        Bounds = Screen.PrimaryScreen.WorkingArea;
         WindowState = FormWindowState.Maximized;
         MinimumSize = new Size(1000, 700);
         _barre.Items.AddRange([_menuMissions, _menuSuivi, _menuContacts, _menuDocuments,
