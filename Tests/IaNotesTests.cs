@@ -83,7 +83,11 @@ public sealed class IaNotesTests : BaseDeTest
         Assert.IsType<ClientGoogle>(Pour("GOOGLE", ""));
         Assert.IsType<ClientAnthropic>(Pour("ANTHROPIC", ""));
         foreach (var (protocole, nom) in new[] { ("OPENAI", "OpenAI"), ("OPENROUTER", "OpenRouter"), ("MISTRAL", "Mistral"), ("XAI", "xAI") })
-            Assert.Equal(nom, Assert.IsAssignableFrom<IClientConversationIa>(Pour(protocole, "")) is IClientIa client ? client.Nom : "");
+        {
+            var client = Pour(protocole, "");
+            Assert.IsAssignableFrom<IClientConversationIa>(client);
+            Assert.Equal(nom, client!.Nom);
+        }
         Assert.Equal("OpenAI", Pour("PERSO", "")!.Nom);
         Assert.IsType<ClientGoogle>(Pour("PERSO", "GOOGLE"));
         Assert.IsType<ClientAnthropic>(Pour("OPENROUTER", "ANTHROPIC"));
@@ -96,7 +100,7 @@ public sealed class IaNotesTests : BaseDeTest
     {
         using var serveur = new Ecoute(requete => (string?)requete.Corps!["model"] == "absent"
             ? (404, """{"error":{"message":"Modèle inconnu."}}""")
-            : (200, $$"""{"choices":[{"message":{"content":"Vu : {{(string?)requete.Corps["messages"]![1]!["content"]}}"}}]}"""));
+            : (200, $$$"""{"choices":[{"message":{"content":"Vu : {{{(string?)requete.Corps["messages"]![1]!["content"]}}}"}}]}"""));
         var parametres = new ParametreRepository();
         foreach (var (code, valeur) in new[] { ("FOURNISSEUR", "MISTRAL"), ("MODELE", "petit"), ("CLE_API", "k"), ("ADRESSE", serveur.Adresse + "v1/chat/completions") })
             parametres.Ecrire(ConfigurationIa.TypeParam, code, valeur);
@@ -124,8 +128,8 @@ public sealed class IaNotesTests : BaseDeTest
     [Fact]
     public void Les_outils_de_donnees_listent_les_missions_actives_et_refusent_un_mois_mal_ecrit()
     {
-        long id = new MissionRepository().Enregistrer(new Mission { Libelle = "Audit Lyon", Statut = "S_Attente" });
-        new MissionRepository().Enregistrer(new Mission { Libelle = "Autre", Statut = "S_Attente" });
+        long id = new MissionRepository().Enregistrer(new Mission { Libelle = "Audit Lyon", Statut = "S_EnCours" });
+        new MissionRepository().Enregistrer(new Mission { Libelle = "Autre", Statut = "S_EnCours" });
         var registre = RegistreOutilsIa.Standard();
 
         var liste = JsonNode.Parse(registre.Executer("MISSION_Lister", new Dictionary<string, string> { ["pRecherche"] = "lyon" }).EnJson())!;
@@ -144,7 +148,7 @@ public sealed class IaNotesTests : BaseDeTest
     [Fact]
     public async Task Lier_le_telephone_inscrit_le_poste_tire_un_code_envoie_les_missions_et_se_reinscrit_si_le_jeton_est_refuse()
     {
-        new MissionRepository().Enregistrer(new Mission { Libelle = "Audit", Statut = "S_Attente" });
+        new MissionRepository().Enregistrer(new Mission { Libelle = "Audit", Statut = "S_EnCours" });
         var inscriptions = 0;
         using var serveur = new Ecoute(requete => requete.Chemin switch
         {
@@ -214,16 +218,16 @@ public sealed class IaNotesTests : BaseDeTest
         Assert.Equal(("Titre", "ligne 1\nligne 2"), ConversionNotes.Decouper("\r\n  Titre  \r\nligne 1\nligne 2\n"));
         Assert.Equal(("", ""), ConversionNotes.Decouper(" \n \n"));
 
-        string long_ = new string('a', 118) + " bcdef";
+        string long_ = new string('a', 119) + " bcdef";
         var (titre, developpement) = ConversionNotes.Decouper(long_ + "\nsuite");
-        Assert.Equal(new string('a', 118) + " …", titre);
+        Assert.Equal(new string('a', 119) + " …", titre);
         Assert.Equal(long_ + "\nsuite", developpement);
     }
 
     [Fact]
     public void Une_note_deposee_sur_une_mission_devient_un_evenement_et_quitte_les_notes_en_attente()
     {
-        long idMission = new MissionRepository().Enregistrer(new Mission { Libelle = "Audit", Statut = "S_Attente" });
+        long idMission = new MissionRepository().Enregistrer(new Mission { Libelle = "Audit", Statut = "S_EnCours" });
         var depot = new NoteMobileRepository();
         depot.Importer([new NoteMobile { IdDistant = "n1", Texte = "Appel de Paul\nRappeler lundi", Type = TypesNoteMobile.Evenement }]);
         var note = ConversionNotes.Note(ConversionNotes.Donnees(depot.Lister().Single()))!;
