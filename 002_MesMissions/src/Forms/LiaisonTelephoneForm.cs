@@ -19,9 +19,9 @@ public class LiaisonTelephoneForm : Form
     public LiaisonTelephoneForm()
     {
         Text = "Lier le téléphone";
-        Width = 620;
+        Width = 820;
         Height = 440;
-        MinimumSize = new Size(520, 380);
+        MinimumSize = new Size(760, 380);
         StartPosition = FormStartPosition.CenterParent;
 
         _code.Font = Typographie.TitreGrand;
@@ -35,13 +35,11 @@ public class LiaisonTelephoneForm : Form
         corps.Controls.Add(_adresse);
         Controls.Add(corps);
 
-        var barre = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 54, Padding = new Padding(10, 10, 10, 0) };
-        barre.Controls.AddRange([
-            Action("Nouveau code", VarianteBouton.Rempli, AfficherCodeAsync),
+        var barre = BoutonsEcran.BarreFiche(this,
+            Action("Nouveau code", VarianteBouton.Rempli, AfficherCodeAsync), null, null,
             Action("Actualiser", VarianteBouton.Contour, AfficherEtatAsync),
             Action("Envoyer les missions", VarianteBouton.Contour, EnvoyerMissionsAsync),
-            Action("Délier le téléphone", VarianteBouton.Danger, DelierAsync),
-            BoutonsEcran.Fermer(this)]);
+            Action("Délier le téléphone", VarianteBouton.Danger, DelierAsync));
         Controls.Add(barre);
         Theme.Appliquer(this);
 

@@ -22,7 +22,7 @@ public sealed partial class FenetrePrincipale
         Controls.SetChildIndex(_chatIa, Controls.GetChildIndex(_barre));
 
         var panneau = Entree(_menuOutils, "Assistant IA", () => _chatIa.Visible = !_chatIa.Visible);
-        panneau.Image = Icones.CreerIcone(Icone.Ia, Theme.Couleurs.SurSurface).ToBitmap();
+        panneau.Image = ImageIcone(Icone.Ia);
         Entree(_menuParametrage, "Assistant IA…", () =>
         {
             using var reglages = new ConfigIaForm();
@@ -33,5 +33,14 @@ public sealed partial class FenetrePrincipale
             using var prompts = new PromptIaListeForm(false);
             prompts.ShowDialog(this);
         });
+    }
+
+    /// <summary>L'icône dessinée, à la taille d'une entrée de menu.</summary>
+    private static Bitmap ImageIcone(Icone icone)
+    {
+        var image = new Bitmap(16, 16);
+        using var graphiques = Graphics.FromImage(image);
+        Icones.Dessiner(graphiques, icone, new RectangleF(0, 0, 16, 16), Theme.Couleurs.SurSurface, Color.Transparent);
+        return image;
     }
 }

@@ -21,7 +21,7 @@ public sealed partial class FenetrePrincipale
             using var liaison = new LiaisonTelephoneForm();
             liaison.ShowDialog(this);
         });
-        lier.Image = Icones.CreerIcone(Icone.Telephone, Theme.Couleurs.SurSurface).ToBitmap();
+        lier.Image = ImageIcone(Icone.Telephone);
         Entree(_menuOutils, "Relever les notes du téléphone", () => _ = ReleveNotes.LancerAsync());
         Entree(_menuOutils, "Notes du téléphone", AfficherNotes);
 

@@ -37,9 +37,9 @@ public sealed class PanneauNotesMobiles : Panel
             new ElementCombo(nameof(FiltreNotesMobiles.Toutes), "Toutes")]);
         _filtre.SelectionModifiee += (_, _) => Recharger();
 
-        _liste.Columns.Add("Saisie", 90);
-        _liste.Columns.Add("Mission", 90);
-        _liste.Columns.Add("Texte", 180);
+        _liste.Columns.Add("Saisie", 115);
+        _liste.Columns.Add("Mission", 85);
+        _liste.Columns.Add("Texte", 160);
         _liste.ItemDrag += (_, e) =>
         {
             if (e.Item is ListViewItem { Tag: NoteMobile { Etat: EtatNoteMobile.EnAttente } note })
