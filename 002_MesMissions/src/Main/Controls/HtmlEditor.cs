@@ -68,6 +68,7 @@ public class HtmlEditor : Control, IControleTheme
         _saisie.HideSelection = false;
         _saisie.Dock = DockStyle.Fill;
         _saisie.ContextMenuStrip = _menu;
+        _saisie.ContextMenu = null; // Mono : le menu natif de la zone de texte l'emporterait sur le nôtre.
         _saisie.TextChanged += (_, _) => ContenuModifie?.Invoke(this, EventArgs.Empty);
         _saisie.KeyDown += SurTouche;
 

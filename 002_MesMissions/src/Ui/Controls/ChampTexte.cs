@@ -207,6 +207,7 @@ public class ChampTexte : Control, IControleTheme
     public void AttacherMenuContextuel(ContextMenuStrip menu)
     {
         _saisie.ContextMenuStrip = menu;
+        _saisie.ContextMenu = null; // Mono : le menu natif de la zone de texte l'emporterait sur le nôtre.
         ContextMenuStrip = menu;
     }
 
