@@ -14,29 +14,17 @@ public sealed partial class FenetrePrincipale
     private const int IntervalleRappels = 15_000;
 
     private readonly System.Windows.Forms.Timer _minuterieRappels = new() { Interval = IntervalleRappels };
-    private readonly HashSet<Form> _listesSuivies = [];
     private bool _reveilEnCours;
 
     partial void BrancherTodo()
     {
-        _tableauBord.TodoDemandee += (_, _) => OuvrirPuisRecharger<TodoListForm>();
-        _tableauBord.RappelsDemandes += (_, _) => OuvrirPuisRecharger<RappelListForm>();
+        _tableauBord.TodoDemandee += (_, _) => Ouvrir<TodoListForm>();
+        _tableauBord.RappelsDemandes += (_, _) => Ouvrir<RappelListForm>();
         Entree(_menuParametrage, "Todo liste…", ParametrerTodo);
 
         _minuterieRappels.Tick += (_, _) => ReveillerRappels();
         Shown += (_, _) => _minuterieRappels.Start();
         FormClosed += (_, _) => _minuterieRappels.Stop();
-    }
-
-    /// <summary>Ouvre la liste ; à sa fermeture, les compteurs du tableau de bord sont relus.</summary>
-    private void OuvrirPuisRecharger<T>() where T : Form, new()
-    {
-        if (Ouvrir<T>() is not { } fenetre || !_listesSuivies.Add(fenetre)) return;
-        fenetre.FormClosed += (_, _) =>
-        {
-            _listesSuivies.Remove(fenetre);
-            _tableauBord.Recharger();
-        };
     }
 
     /// <summary>Étapes et catégories ; la tuile « Todo liste » compte les étapes cochées.</summary>
