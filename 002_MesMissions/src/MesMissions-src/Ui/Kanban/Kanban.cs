@@ -161,16 +161,34 @@ public class Kanban : Control, IControleTheme
         return Math.Max(0, Math.Min(_colonnes.Count - 1, rang));
     }
 
-    /// <summary>Le rang d'insertion parmi les autres cartes de la colonne (la carte glissée ôtée).</summary>
+    /// <summary>
+    /// Le rang d'insertion parmi les autres cartes de la colonne (la carte glissée ôtée) : le
+    /// nombre de ces cartes, telles qu'affichées, dont le milieu est au-dessus du point.
+    /// </summary>
     private int RangEn(int colonne, Point point, CarteKanban glissee)
     {
         var nom = _colonnes[colonne].Nom;
-        var autres = CartesDe(nom).Where(carte => carte.Id != glissee.Id).ToList();
         var zone = ZoneColonne(colonne);
+        var cartes = CartesDe(nom);
         int rang = 0;
-        while (rang < autres.Count && ZoneCarte(zone, nom, rang).Top + HauteurCarte / 2 < point.Y)
-            rang++;
+        for (int position = 0; position < cartes.Count; position++)
+            if (cartes[position].Id != glissee.Id && ZoneCarte(zone, nom, position).Top + HauteurCarte / 2 < point.Y)
+                rang++;
         return rang;
+    }
+
+    /// <summary>La hauteur du trait qui marque la place visée : au-dessus de la carte qui suivra la carte lâchée.</summary>
+    private int HauteurMarque(int colonne, string nom, int rang, CarteKanban glissee)
+    {
+        var zone = ZoneColonne(colonne);
+        var cartes = CartesDe(nom);
+        int autres = 0;
+        for (int position = 0; position < cartes.Count; position++)
+        {
+            if (cartes[position].Id == glissee.Id) continue;
+            if (autres++ == rang) return ZoneCarte(zone, nom, position).Top - EcartCartes / 2;
+        }
+        return ZoneCarte(zone, nom, cartes.Count).Top - EcartCartes / 2;
     }
 
     private int HauteurContenu(string liste) =>
@@ -411,9 +429,9 @@ public class Kanban : Control, IControleTheme
                 bool glissee = _glissement && _saisie?.Id == cartes[position].Id;
                 DessinerCarte(g, place, cartes[position], glissee);
             }
-            if (_glissement && _cible is { } cible && cible.Liste == nom)
+            if (_glissement && _saisie is not null && _cible is { } cible && cible.Liste == nom)
             {
-                int y = zoneCartes.Top + cible.Rang * (HauteurCarte + EcartCartes) - _defilement.GetValueOrDefault(nom) - EcartCartes / 2;
+                int y = HauteurMarque(rang, nom, cible.Rang, _saisie);
                 using var trait = new Pen(couleurs.Principale, 3f);
                 g.DrawLine(trait, zoneCartes.Left + MargeCarte, y, zoneCartes.Right - MargeCarte, y);
             }
