@@ -480,9 +480,14 @@ public class EvenementDetailForm : Form
     void AfficherLaMission()
     {
         var mission = _idMission > 0 ? _depotMissions.TrouveParId(_idMission) : null;
+        // Mono retaille le libellé plus tard et la carte le recale pendant ce retaillage, qui remet l'ancienne position :
+        // il est retaillé hors de la carte, puis reposé.
+        _carteRattachement!.Accessoire = null;
         _libelleMission.Text = mission is null
             ? "Sans mission — prospection"
             : Libelles.Assembler(" — ", mission.Libelle, mission.TiersLibelle);
+        _libelleMission.Size = _libelleMission.PreferredSize;
+        _carteRattachement.Accessoire = _libelleMission;
         _libelleMission.ForeColor = Theme.Couleurs.SurSurfaceAttenue;
     }
 
