@@ -38,6 +38,7 @@ public sealed partial class FenetrePrincipale : Form
         FenetresMdi.Enregistrer(this);
 
         BrancherAccueil();
+        BrancherParametrage();
         BrancherMissions();
         BrancherSuivi();
         BrancherBusinessPlan();
@@ -45,7 +46,6 @@ public sealed partial class FenetrePrincipale : Form
         BrancherDocuments();
         BrancherIa();
         BrancherNotes();
-        BrancherParametrage();
         foreach (var menu in _barre.Items.OfType<ToolStripMenuItem>().Where(m => m != _menuFenetres).ToList())
             menu.Visible = menu.DropDownItems.Count > 0;
 
