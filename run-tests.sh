@@ -5,6 +5,8 @@ set -e
 cd "$(dirname "$0")"
 dotnet build Tests/Tests.csproj -c Release -nologo -v q
 RUNNER=$(ls -d "${NUGET_PACKAGES:-$HOME/.nuget/packages}"/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
+# Le programme est français : ses tests tournent sous sa culture.
+export LANG=fr_FR.UTF-8
 set +e
 if [ -n "$DISPLAY" ]; then
   mono "$RUNNER" Tests/bin/Release/net48/Tests.dll -noshadow -xml results.xml
