@@ -201,7 +201,10 @@ public class BoutonMaterial : Button, IControleTheme
         int largeurTexte = TextRenderer.MeasureText(dessin, Text, Font, Size.Empty, format).Width;
         int largeurContenu = largeurTexte + (avecIcone ? TailleIcone + EcartIconeTexte : 0);
         int disponible = Math.Max(0, Width - Padding.Horizontal);
-        int x = Padding.Left + Math.Max(0, (disponible - largeurContenu) / 2);
+        // Un contenu plus large que l'intérieur (bouton flèche étroit) se centre sur toute la largeur.
+        int x = largeurContenu > disponible
+            ? Math.Max(0, (Width - largeurContenu) / 2)
+            : Padding.Left + (disponible - largeurContenu) / 2;
 
         if (avecIcone)
         {
@@ -210,7 +213,7 @@ public class BoutonMaterial : Button, IControleTheme
             x += TailleIcone + EcartIconeTexte;
         }
 
-        Rectangle zoneTexte = new(x, 0, Math.Max(0, Math.Min(largeurTexte, Width - Padding.Right - x)), Height);
+        Rectangle zoneTexte = new(x, 0, Math.Max(0, Math.Min(largeurTexte, Width - x)), Height);
         TextRenderer.DrawText(dessin, Text, Font, zoneTexte, couleur, format);
     }
 }
