@@ -213,7 +213,7 @@ public class BoutonMaterial : Button, IControleTheme
             x += TailleIcone + EcartIconeTexte;
         }
 
-        Rectangle zoneTexte = new(x, 0, Math.Max(0, Math.Min(largeurTexte, Width - x)), Height);
+        Rectangle zoneTexte = new(x, 0, Math.Max(0, Width - x), Height);
         TextRenderer.DrawText(dessin, Text, Font, zoneTexte, couleur, format);
     }
 }

@@ -207,7 +207,9 @@ public class ChampListe : System.Windows.Forms.Control, IControleTheme
         {
             Margin = Padding.Empty,
             Padding = Padding.Empty,
-            AutoSize = false
+            AutoSize = false,
+            // Mono centre la liste dans son hôte avant de le dimensionner : son haut serait coupé.
+            ControlAlign = ContentAlignment.TopLeft
         });
         _deroulante.Closed += (_, _) => Invalidate();
     }
