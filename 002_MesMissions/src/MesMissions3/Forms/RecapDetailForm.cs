@@ -120,22 +120,13 @@ public class RecapDetailForm : Form
 
     private Control ConstruireBoutons()
     {
-        FlowLayoutPanel bas = new()
-        {
-            Dock = DockStyle.Bottom,
-            Height = 56,
-            FlowDirection = FlowDirection.RightToLeft,
-            Padding = new Padding(10, 8, 10, 8),
-        };
         BoutonMaterial valider = new() { Text = "Valider", Variante = VarianteBouton.Rempli };
         BoutonMaterial annuler = new() { Text = "Annuler", Variante = VarianteBouton.Texte, DialogResult = DialogResult.Cancel };
         valider.Click += (_, _) =>
         {
             if (Appliquer()) DialogResult = DialogResult.OK;
         };
-        bas.Controls.AddRange(new Control[] { valider, annuler });
-        CancelButton = annuler;
-        return bas;
+        return BoutonsEcran.BarreFiche(this, valider, fermer: annuler);
     }
 
     /// <summary>

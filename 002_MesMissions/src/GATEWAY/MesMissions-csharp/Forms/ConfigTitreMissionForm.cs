@@ -59,13 +59,6 @@ public class ConfigTitreMissionForm : Form
 
     private Control ConstruireBoutons()
     {
-        FlowLayoutPanel bas = new()
-        {
-            Dock = DockStyle.Bottom,
-            Height = 52,
-            FlowDirection = FlowDirection.RightToLeft,
-            Padding = new Padding(10, 6, 10, 6),
-        };
         BoutonMaterial valider = new() { Text = "Valider", Variante = VarianteBouton.Rempli };
         BoutonMaterial annuler = new() { Text = "Annuler", Variante = VarianteBouton.Texte, DialogResult = DialogResult.Cancel };
         valider.Click += (_, _) =>
@@ -73,10 +66,7 @@ public class ConfigTitreMissionForm : Form
             Modele = _modele.Texte.Trim();
             DialogResult = DialogResult.OK;
         };
-        bas.Controls.AddRange(new Control[] { valider, annuler });
-        AcceptButton = valider;
-        CancelButton = annuler;
-        return bas;
+        return BoutonsEcran.BarreFiche(this, valider, fermer: annuler);
     }
 
     private void Inserer()
