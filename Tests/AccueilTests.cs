@@ -141,6 +141,26 @@ public sealed class AccueilTests : BaseDeTest
         Assert.StartsWith("Version d'évaluation : 10 contacts au maximum.", ModeEvaluation.RefusContact());
     }
 
+    [Fact]
+    public void Modifier_sans_selection_est_une_creation_refusee_a_la_borne_comme_Nouveau()
+    {
+        for (var i = 0; i < ModeEvaluation.MaxMissions; i++) new MissionRepository().Enregistrer(new Mission { Libelle = "M" + i, Statut = "S_Attente" });
+        for (var i = 0; i < ModeEvaluation.MaxTiers; i++) new TiersRepository().Enregistrer(new Tiers { Libelle = "T" + i });
+
+        foreach (var liste in new Form[] { new MissionListForm(), new TiersListForm() })
+        {
+            using (liste)
+            {
+                liste.Show();
+                Enfants<DataGridView>(liste).First().CurrentCell = null;
+                string? ouverte = null;
+                QuandOuverte<Form>(boite => { ouverte = boite.Text; boite.Close(); }, f => f != liste);
+                Enfants<BoutonMaterial>(liste).Single(b => b.Text == "Modifier").PerformClick();
+                Assert.Equal(ModeEvaluation.LibelleTuile, ouverte);
+            }
+        }
+    }
+
     // ---- Verrouillage ----
 
     [Fact]

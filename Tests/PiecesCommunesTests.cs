@@ -84,6 +84,21 @@ public sealed class PiecesCommunesTests : BaseDeTest
         Assert.Equal(0, Ged.Compter(Ged.Mission, 3));
     }
 
+    [Fact]
+    public void Un_lien_ouvert_parvient_a_xdg_open_du_path_intact()
+    {
+        var journal = Path.Combine(Dossier, "ouvert.txt");
+        File.WriteAllText(Path.Combine(Dossier, "xdg-open"), $"#!/bin/sh\nprintf '%s' \"$1\" > {journal}.tmp && mv {journal}.tmp {journal}\n");
+        System.Diagnostics.Process.Start("chmod", "+x " + Path.Combine(Dossier, "xdg-open")).WaitForExit();
+        var chemins = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", Dossier + ":" + chemins);
+        try { MesMissions.Core.Outils.OuvreLien("https://exemple.fr/carte?q=Lyon&z=12#vue"); }
+        finally { Environment.SetEnvironmentVariable("PATH", chemins); }
+
+        for (var essai = 0; essai < 100 && !File.Exists(journal); essai++) Thread.Sleep(50);
+        Assert.Equal("https://exemple.fr/carte?q=Lyon&z=12#vue", File.ReadAllText(journal));
+    }
+
     private static IEnumerable<Control> Descendants(Control racine)
     {
         foreach (Control enfant in racine.Controls)

@@ -96,7 +96,7 @@ public class MissionListForm : Form
         var supprimer = new BoutonMaterial { Text = "Supprimer", Variante = VarianteBouton.Contour };
         var tri = new BoutonMaterial { Text = "Tri", Variante = VarianteBouton.Contour };
         nouveau.Click += (_, _) => { if (!LimiteEvaluation.BloqueMission(this)) { Ouvrir(null); } };
-        modifier.Click += (_, _) => Ouvrir(MissionSelectionnee());
+        modifier.Click += (_, _) => { var mission = MissionSelectionnee(); if (mission != null || !LimiteEvaluation.BloqueMission(this)) { Ouvrir(mission); } };
         supprimer.Click += (_, _) => Supprimer(MissionSelectionnee());
         tri.Click += (_, _) => _tri.OuvrirPopup(this);
         actions.Controls.AddRange([nouveau, modifier, supprimer, tri]);

@@ -286,7 +286,10 @@ public static class Outils
             if (!autorise) return;
         }
 
-        Process.Start(new ProcessStartInfo(lien) { UseShellExecute = true });
+        // Hors de Windows (Mono), l'exécution par le shell trouve xdg-open sans le lancer : il est lancé lui-même.
+        Process.Start(Environment.OSVersion.Platform == PlatformID.Unix
+            ? new ProcessStartInfo("xdg-open", "\"" + lien + "\"") { UseShellExecute = false }
+            : new ProcessStartInfo(lien) { UseShellExecute = true });
     }
 
     /// <summary>

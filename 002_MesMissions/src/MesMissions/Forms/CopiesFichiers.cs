@@ -63,7 +63,7 @@ public static class CopiesFichiers
         // ou le visionneur PDF.
         if (lancer)
         {
-            Process.Start(new ProcessStartInfo(chemin) { UseShellExecute = true });
+            Core.Outils.OuvreLien(chemin);
         }
         return chemin;
     }

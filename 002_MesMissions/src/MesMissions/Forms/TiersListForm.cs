@@ -53,7 +53,7 @@ public class TiersListForm : Form
         var boutonTri = new BoutonMaterial { Text = "Tri", Variante = VarianteBouton.Contour };
         boutonTri.Click += (_, _) => _tri.OuvrirPopup(this);
         nouveau.Click += (_, _) => { if (!LimiteEvaluation.BloqueTiers(this)) OuvrirDetail(null); };
-        modifier.Click += (_, _) => OuvrirDetail(TiersSelectionne());
+        modifier.Click += (_, _) => { var tiers = TiersSelectionne(); if (tiers is not null || !LimiteEvaluation.BloqueTiers(this)) OuvrirDetail(tiers); };
         supprimer.Click += (_, _) => Supprimer(TiersSelectionne());
         actions.Controls.AddRange([nouveau, modifier, supprimer, boutonTri]);
 
