@@ -272,6 +272,15 @@ public partial class ChampHeure : Control, IControleTheme
             Decaler(e.KeyCode == Keys.Up ? 1 : -1);
             e.Handled = e.SuppressKeyPress = true;
         }
+        if (e.KeyCode == Keys.Back && _saisie.SelectionLength == 0)
+        {
+            // Deux points que le masque remettrait aussitôt : l'effacement porte sur le chiffre qui les précède.
+            int position = _saisie.SelectionStart;
+            string texte = _saisie.Text;
+            if (position > 0 && position <= texte.Length && texte[position - 1] == Separateur
+                && Formater(texte.Remove(position - 1, 1)) == texte)
+                _saisie.SelectionStart = position - 1;
+        }
     }
 
     /// <summary>Reporte l'heure d'un nombre de minutes, dans la journée.</summary>
