@@ -131,8 +131,9 @@ public static class LanceurOutil
         var dossier = Remplacer(outil.DossierTravail.Trim(), maintenant);
         info.WorkingDirectory = dossier.Length > 0 ? dossier : DossierDe(chemin);
         // Mono ignore ArgumentList : la même liste passe par Arguments, chaque argument cité et échappé.
-        info.Arguments = string.Join(" ", info.ArgumentList.Select(argument =>
-            "\"" + System.Text.RegularExpressions.Regex.Replace(argument, "[\\\\\"$`]", "\\$0") + "\""));
+        if (Type.GetType("Mono.Runtime") != null)
+            info.Arguments = string.Join(" ", info.ArgumentList.Select(argument =>
+                "\"" + System.Text.RegularExpressions.Regex.Replace(argument, "[\\\\\"$`]", "\\$0") + "\""));
         return info;
     }
 
