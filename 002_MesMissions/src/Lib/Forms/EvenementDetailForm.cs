@@ -321,6 +321,7 @@ public class EvenementDetailForm : Form
         {
             ControlerLeDoublon(ligne);
             ReglerLesAjouts();
+            _modificationEnCours = true;
         };
         GarnirLeContact(champ);
         DisposerLesContacts();
