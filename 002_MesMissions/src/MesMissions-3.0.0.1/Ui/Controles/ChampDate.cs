@@ -157,6 +157,13 @@ public partial class ChampDate : Control, IControleTheme
             return;
         }
 
+        // Retour arrière juste après un « / » que le masque remettrait aussitôt efface le chiffre qui le précède.
+        if (e.KeyCode == Keys.Back && _saisie.SelectionLength == 0 && _saisie.SelectionStart > 0
+            && _saisie.Text[_saisie.SelectionStart - 1] == '/'
+            && Formater(_saisie.Text.Remove(_saisie.SelectionStart - 1, 1)) == _saisie.Text) {
+            _saisie.SelectionStart--;
+        }
+
         if (Date is null) { return; }
 
         if (e.KeyCode == Keys.Up) {
