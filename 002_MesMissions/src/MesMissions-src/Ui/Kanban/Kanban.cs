@@ -309,7 +309,7 @@ public class Kanban : Control, IControleTheme
 
     protected override void OnMouseWheel(MouseEventArgs e)
     {
-        int pas = -e.Delta / 120 * (HauteurCarte + EcartCartes) / 2;
+        int pas = -e.Delta * (HauteurCarte + EcartCartes) / 2 / 120;
         int colonne = ColonneEn(e.Location);
         if ((ModifierKeys & Keys.Shift) != 0 || colonne < 0)
             _defilementHorizontal += pas;
