@@ -20,7 +20,8 @@ public static class RtfVersHtml
         "fonttbl", "colortbl", "stylesheet", "info", "generator", "pict", "themedata",
         "colorschememapping", "latentstyles", "listtable", "listoverridetable",
         "rsidtbl", "datastore", "xmlnstbl", "filetbl",
-        "header", "footer", "footnote", "comment"
+        "header", "footer", "footnote", "comment",
+        "headerl", "headerr", "headerf", "footerl", "footerr", "footerf"
     };
 
     // Les octets 0x80 à 0x9F en CP1252 : \'80 est un € et non un caractère de contrôle.
