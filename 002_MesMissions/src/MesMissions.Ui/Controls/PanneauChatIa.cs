@@ -184,7 +184,7 @@ public class PanneauChatIa : Panel, IControleTheme
         int largeur = _fil.ClientSize.Width - 10;
         if (largeur <= 0) return;
 
-        int y = 0;
+        int y = _fil.AutoScrollPosition.Y;
         foreach (var bulle in _fil.Controls.OfType<BulleChat>())
         {
             int l = bulle.Auteur == AuteurIa.Utilisateur ? (int)(largeur * 0.85) : largeur;
