@@ -210,11 +210,12 @@ public static class Outils
     }
 
     /// <summary>
-    /// Compresse un script SQL multi-lignes en une ligne et retire les commentaires <c>/* */</c>.
+    /// Compresse un script SQL multi-lignes en une ligne et retire les commentaires <c>/* */</c> et <c>--</c>.
     /// </summary>
     public static string FormateScriptSql(string codeSql)
     {
-        return Regex.Replace(codeSql, @"/\*.*?\*/", " ", RegexOptions.Singleline)
+        return Regex.Replace(codeSql, @"('[^']*')|/\*.*?\*/|--[^\r\n]*",
+                m => m.Groups[1].Success ? m.Value : " ", RegexOptions.Singleline)
             .Replace("\r\n", " ").Replace("\n", " ").Replace("\r", " ").Trim();
     }
 
