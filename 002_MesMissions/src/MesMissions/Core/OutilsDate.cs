@@ -153,7 +153,7 @@ public static class OutilsDate
 
     /// <summary>Différence entre <paramref name="fin"/> et <paramref name="debut"/>, en secondes.</summary>
     public static long DifferenceEnSecondes(DateTime debut, DateTime fin) =>
-        (long)(fin.Date - debut.Date).TotalSeconds;
+        (long)(fin - debut).TotalSeconds;
 
     /// <summary>Différence entre <paramref name="fin"/> et <paramref name="debut"/>, en minutes décimales.</summary>
     public static decimal DifferenceHeuresEnMinutes(TimeSpan debut, TimeSpan fin) =>
