@@ -989,7 +989,7 @@ public partial class AgendaForm : Form
 		}
 
 		DateTime mois = premier.DateValeur;
-		DefinirSelection(ligne => ligne.IdMission == premier.IdMission && ligne.Valide && ligne.DateValeur.Year == mois.Year && ligne.DateValeur.Month == mois.Month);
+		DefinirSelection(ligne => !ligne.SurRecap && ligne.IdMission == premier.IdMission && ligne.Valide && ligne.DateValeur.Year == mois.Year && ligne.DateValeur.Month == mois.Month);
 	}
 
 	/// <summary>Sélection retenue : pointages cochés ou, le cas échéant, le pointage sélectionné dans la liste.</summary>
