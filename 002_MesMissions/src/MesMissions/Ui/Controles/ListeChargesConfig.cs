@@ -40,6 +40,7 @@ public class ListeChargesConfig : UserControl
     private readonly ChampTexte _recherche = new() { Libelle = "Rechercher" };
     private readonly FlowLayoutPanel _actions = new();
     private Dictionary<string, string> _types = new();
+    private Rectangle _zoneGlissement = Rectangle.Empty;
 
     public event Action<IReadOnlyList<ConfigCharge>>? AjoutDemande;
     public event EventHandler? CatalogueModifie;
@@ -94,7 +95,19 @@ public class ListeChargesConfig : UserControl
         _grille.MouseDown += (_, evenement) =>
         {
             if (_grille.HitTest(evenement.X, evenement.Y).RowIndex < 0 || Selection.Count == 0)
+            {
+                _zoneGlissement = Rectangle.Empty;
                 return;
+            }
+            var taille = SystemInformation.DragSize;
+            _zoneGlissement = new Rectangle(evenement.X - taille.Width / 2, evenement.Y - taille.Height / 2, taille.Width, taille.Height);
+        };
+        _grille.MouseMove += (_, evenement) =>
+        {
+            if (evenement.Button == MouseButtons.None || _zoneGlissement.IsEmpty
+                || _zoneGlissement.Contains(evenement.X, evenement.Y) || Selection.Count == 0)
+                return;
+            _zoneGlissement = Rectangle.Empty;
             _grille.DoDragDrop(new ChargesGlissees(Selection.ToList()), DragDropEffects.Copy);
         };
         return _grille;
