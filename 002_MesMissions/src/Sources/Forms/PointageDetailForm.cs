@@ -572,6 +572,11 @@ public class PointageDetailForm : Form
   {
     if (!_modificationEnCours || DialogResult == DialogResult.OK)
     {
+      if (IdPointageEnregistre > 0)
+      {
+        DialogResult = DialogResult.OK;
+      }
+
       return;
     }
 
