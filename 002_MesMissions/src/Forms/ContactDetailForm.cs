@@ -446,7 +446,11 @@ namespace MesMissions.Forms
         /// </summary>
         private void ContactDetailForm_FormClosing(object? sender, FormClosingEventArgs e)
         {
-            if (!_modificationEnCours || DialogResult == DialogResult.OK) return;
+            if (!_modificationEnCours || DialogResult == DialogResult.OK)
+            {
+                if (IdContactEnregistre > 0) DialogResult = DialogResult.OK;
+                return;
+            }
 
             var reponse = MessageBox.Show("Voulez-vous enregistrer les modifications effectuées ?", "Contact",
                 MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question);

@@ -300,7 +300,11 @@ public class OutilExterneDetailForm : Form
 
     private void OutilExterneDetailForm_FormClosing(object? sender, FormClosingEventArgs e)
     {
-        if (!_modificationEnCours || DialogResult == DialogResult.OK) return;
+        if (!_modificationEnCours || DialogResult == DialogResult.OK)
+        {
+            if (IdOutilEnregistre > 0) DialogResult = DialogResult.OK;
+            return;
+        }
         DialogResult confirmation = MessageBox.Show(
             "Voulez-vous enregistrer les modifications effectuées ?",
             Text,

@@ -656,6 +656,7 @@ public class EvenementDetailForm : Form
     {
         if (!_modificationEnCours || DialogResult == DialogResult.OK)
         {
+            if (IdEvenementEnregistre > 0) DialogResult = DialogResult.OK;
             return;
         }
 

@@ -275,7 +275,11 @@ public class RappelDetailForm : Form
     private void RappelDetailForm_FormClosing(object? sender, FormClosingEventArgs e)
     {
         if (!_modificationEnCours || DialogResult == DialogResult.OK)
+        {
+            if (IdRappelEnregistre > 0)
+                DialogResult = DialogResult.OK;
             return;
+        }
         switch (MessageBox.Show("Voulez-vous enregistrer les modifications effectuées ?", Text,
             MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question))
         {

@@ -383,7 +383,11 @@ public class TiersDetailForm : Form
    /// <remarks>Propose d'enregistrer les modifications en attente avant de fermer.</remarks>
    private void TiersDetailForm_FormClosing(object? sender, FormClosingEventArgs e)
    {
-      if (!_modificationEnCours || DialogResult == DialogResult.OK) return;
+      if (!_modificationEnCours || DialogResult == DialogResult.OK)
+      {
+         if (IdTiersEnregistre > 0) DialogResult = DialogResult.OK;
+         return;
+      }
 
       var reponse = MessageBox.Show("Voulez-vous enregistrer les modifications effectuées ?", "Tiers",
          MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question);
