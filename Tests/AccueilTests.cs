@@ -225,25 +225,7 @@ public sealed class AccueilTests : BaseDeTest
     private static string[] Textes(TableauBord tableau, string titre) =>
         Tuile(tableau, titre).Lignes.Select(l => l.Texte).ToArray();
 
-    private static IEnumerable<T> Enfants<T>(Control parent) =>
-        parent.Controls.Cast<Control>().SelectMany(c => (c is T t ? [t] : Enumerable.Empty<T>()).Concat(Enfants<T>(c)));
-
     private static void Cliquer(Control controle) =>
         typeof(Control).GetMethod("OnMouseClick", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!
             .Invoke(controle, [new MouseEventArgs(MouseButtons.Left, 1, 20, controle.Height / 2, 0)]);
-
-    /// <summary>Agit sur la prochaine fenêtre <typeparamref name="T"/> qui paraît (dans sa boucle modale).</summary>
-    private static void QuandOuverte<T>(Action<T> action, Func<T, bool>? filtre = null) where T : Form
-    {
-        var minuterie = new System.Windows.Forms.Timer { Interval = 50 };
-        minuterie.Tick += (_, _) =>
-        {
-            var fenetre = Application.OpenForms.OfType<T>().LastOrDefault(f => f.Visible && (filtre?.Invoke(f) ?? true));
-            if (fenetre is null) return;
-            minuterie.Stop();
-            minuterie.Dispose();
-            action(fenetre);
-        };
-        minuterie.Start();
-    }
 }

@@ -35,4 +35,22 @@ public abstract class BaseDeTest : IDisposable
         Directory.SetCurrentDirectory(_ancienDossier);
         try { Directory.Delete(Dossier, true); } catch (IOException) { }
     }
+
+    protected static IEnumerable<T> Enfants<T>(Control parent) =>
+        parent.Controls.Cast<Control>().SelectMany(c => (c is T t ? [t] : Enumerable.Empty<T>()).Concat(Enfants<T>(c)));
+
+    /// <summary>Agit sur la prochaine fenêtre <typeparamref name="T"/> qui paraît (dans sa boucle modale).</summary>
+    protected static void QuandOuverte<T>(Action<T> action, Func<T, bool>? filtre = null) where T : Form
+    {
+        var minuterie = new System.Windows.Forms.Timer { Interval = 50 };
+        minuterie.Tick += (_, _) =>
+        {
+            var fenetre = Application.OpenForms.OfType<T>().LastOrDefault(f => f.Visible && (filtre?.Invoke(f) ?? true));
+            if (fenetre is null) return;
+            minuterie.Stop();
+            minuterie.Dispose();
+            action(fenetre);
+        };
+        minuterie.Start();
+    }
 }

@@ -260,24 +260,6 @@ public sealed class IaNotesTests : BaseDeTest
 
     // ---- Outils des tests ----
 
-    private static IEnumerable<T> Enfants<T>(Control parent) =>
-        parent.Controls.Cast<Control>().SelectMany(c => (c is T t ? [t] : Enumerable.Empty<T>()).Concat(Enfants<T>(c)));
-
-    /// <summary>Agit sur la prochaine fenêtre <typeparamref name="T"/> qui paraît (dans sa boucle modale).</summary>
-    private static void QuandOuverte<T>(Action<T> action) where T : Form
-    {
-        var minuterie = new System.Windows.Forms.Timer { Interval = 50 };
-        minuterie.Tick += (_, _) =>
-        {
-            var fenetre = Application.OpenForms.OfType<T>().LastOrDefault(f => f.Visible);
-            if (fenetre is null) return;
-            minuterie.Stop();
-            minuterie.Dispose();
-            action(fenetre);
-        };
-        minuterie.Start();
-    }
-
     private sealed record Requete(string Methode, string Chemin, IReadOnlyDictionary<string, string> Entetes, JsonObject? Corps);
 
     /// <summary>Serveur HTTP local (127.0.0.1) : chaque requête est retenue, la réponse est calculée par <c>repondre</c>.</summary>

@@ -216,6 +216,16 @@ public class MissionsTests : BaseDeTest
 
         Assert.Equal("Anne Martin, Paul Durand (Client Beta), Léa Petit",
             CarteEvenement.ComposerContacts(relu, esn, CarteEvenement.ContactsParId()));
+
+        // Un contact secondaire retiré sur la fiche fait demander l'enregistrement à la fermeture.
+        using (var fiche = new EvenementDetailForm(idEvenement, relu.IdMission))
+        {
+            fiche.Show();
+            Descendants<ChampListe>(fiche).Single(champ => champ.Code == lea.ToString()).Code = "0";
+            QuandOuverte<Form>(question => question.DialogResult = DialogResult.Yes, f => f != fiche && fiche.Visible);
+            fiche.Close();
+        }
+        Assert.Equal(paul.ToString(), _evenements.TrouveParId(idEvenement)!.AutresContacts);
     }
 
     /// <summary>Un serveur SMTP d'une session sur 127.0.0.1 ; <paramref name="reponses"/> choisit la réponse à chaque commande.</summary>

@@ -99,6 +99,18 @@ public sealed class SuiviTests : BaseDeTest
         Assert.Equal((Mois, 10.5m, 1.5m, 750m), (lu.PeriodeDebut, lu.NbHeures, lu.NbJours, lu.CaHt));
         Assert.Empty(_pointages.Lister(idMission, horsRecapSeulement: true));
 
+        // La sélection automatique de l'agenda ne retient que les pointages hors récapitulatif, même tous affichés.
+        long horsRecap = Pointer(idMission, 6, "09:00", "12:00", 0);
+        _pointages.DefinirValidation([horsRecap], true);
+        using (var agenda = new AgendaForm())
+        {
+            agenda.Show();
+            var liste = Champ<ListePointages>(agenda, "_pointages");
+            liste.Charger(horsRecapSeulement: false);
+            Appeler(agenda, "SelectionAutomatique");
+            Assert.Equal([horsRecap], liste.Lignes.Where(ligne => ligne.Selection).Select(ligne => ligne.IdPointage));
+        }
+
         string detaille = _recaps.Rapport(idRecap, FormatExportRecap.Detaille).EnTexte();
         string simplifie = _recaps.Rapport(idRecap, FormatExportRecap.Simplifie).EnTexte();
         Assert.StartsWith("Récapitulatif « Mars 2025 », mission « Refonte du SI »", detaille);
