@@ -29,18 +29,15 @@ public class MissionsTests : BaseDeTest
             IdContact = idContact, AutresContacts = autres,
         });
 
-    private static IEnumerable<T> Descendants<T>(Control racine)
-        => racine.Controls.Cast<Control>().SelectMany(enfant => new[] { enfant }.Concat(Descendants<Control>(enfant))).OfType<T>();
-
     private static List<string> Colonne(Form fenetre, string propriete)
     {
-        var grille = Descendants<DataGridView>(fenetre).First();
+        var grille = Enfants<DataGridView>(fenetre).First();
         int index = grille.Columns.Cast<DataGridViewColumn>().First(colonne => colonne.DataPropertyName == propriete).Index;
         return grille.Rows.Cast<DataGridViewRow>().Select(ligne => ligne.Cells[index].Value?.ToString() ?? "").ToList();
     }
 
     private static ChampTexte Champ(Form fenetre, string libelle)
-        => Descendants<ChampTexte>(fenetre).First(champ => champ.Libelle == libelle);
+        => Enfants<ChampTexte>(fenetre).First(champ => champ.Libelle == libelle);
 
     [Fact]
     public void La_liste_des_missions_filtre_par_statut_et_texte_et_garde_son_tri_par_table()
@@ -173,7 +170,7 @@ public class MissionsTests : BaseDeTest
 
         using var prospection = new ProspectionListForm();
         prospection.Show();
-        var cartes = Descendants<ListeCartes<Evenement>>(prospection).Single();
+        var cartes = Enfants<ListeCartes<Evenement>>(prospection).Single();
         Assert.Equal(["récente"], cartes.Elements.Select(evenement => evenement.EventDetail));
         Assert.False(prospection.FiltreActif());
 
@@ -221,7 +218,7 @@ public class MissionsTests : BaseDeTest
         using (var fiche = new EvenementDetailForm(idEvenement, relu.IdMission))
         {
             fiche.Show();
-            Descendants<ChampListe>(fiche).Single(champ => champ.Code == lea.ToString()).Code = "0";
+            Enfants<ChampListe>(fiche).Single(champ => champ.Code == lea.ToString()).Code = "0";
             QuandOuverte<Form>(question => question.DialogResult = DialogResult.Yes, f => f != fiche && fiche.Visible);
             fiche.Close();
         }

@@ -33,9 +33,9 @@ public sealed class PiecesCommunesTests : BaseDeTest
         editeur.Html = "<p>Un essai</p>";
         Assert.Equal("<p>Un essai</p>", editeur.Html.Trim());
 
-        var saisie = Descendants(editeur).OfType<TextBox>().Single();
+        var saisie = Enfants<TextBox>(editeur).Single();
         saisie.Select(6, 5);
-        Descendants(editeur).OfType<ToolStrip>().Single().Items.Cast<ToolStripItem>().First(b => b.Text == "G").PerformClick();
+        Enfants<ToolStrip>(editeur).Single().Items.Cast<ToolStripItem>().First(b => b.Text == "G").PerformClick();
 
         Assert.Equal("<p>Un <b>essai</b></p>", editeur.Html.Trim());
     }
@@ -50,8 +50,8 @@ public sealed class PiecesCommunesTests : BaseDeTest
             var fenetre = Application.OpenForms.OfType<DialogueConfirmationForm>().FirstOrDefault();
             if (fenetre is null) return;
             questions++;
-            Descendants(fenetre).OfType<CheckBox>().Single().Checked = true;
-            Descendants(fenetre).OfType<Button>().Single(b => b.Text == "Oui").PerformClick();
+            Enfants<CheckBox>(fenetre).Single().Checked = true;
+            Enfants<Button>(fenetre).Single(b => b.Text == "Oui").PerformClick();
         };
         minuterie.Start();
 
@@ -97,14 +97,5 @@ public sealed class PiecesCommunesTests : BaseDeTest
 
         for (var essai = 0; essai < 100 && !File.Exists(journal); essai++) Thread.Sleep(50);
         Assert.Equal("https://exemple.fr/carte?q=Lyon&z=12#vue", File.ReadAllText(journal));
-    }
-
-    private static IEnumerable<Control> Descendants(Control racine)
-    {
-        foreach (Control enfant in racine.Controls)
-        {
-            yield return enfant;
-            foreach (var petit in Descendants(enfant)) yield return petit;
-        }
     }
 }
